@@ -37,11 +37,11 @@ namespace FileManager_UnInstallDelete
                 #endregion
 
                 string applicationFolderPath = string.Empty;
-                // Arguments are joined with no separator, so a path split at spaces, e.g. "C:\My"
-                // and "App", becomes "C:\MyApp".
+                // A path split at spaces, e.g. "C:\My" and "App", is joined again with one space
+                // after each argument; the trailing space is trimmed below.
                 foreach (string st in args)
                 {
-                    applicationFolderPath += st;
+                    applicationFolderPath += st + " ";
                 }
                 // With no arguments the path stays empty, and the form then skips the fallback
                 // folder deletion.

@@ -43,7 +43,7 @@ namespace FileManager_UnInstallDelete.Tests
         {
             home = Path.Combine(root, "home");
             shortcut = Path.Combine(home, "Desktop", "部门文件柜客户端.lnk");
-            otherDesktopFile = Path.Combine(home, "Desktop", "notes.txt");
+            otherDesktopFile = Path.Combine(home, "Desktop", "file.txt");
             commandLineFolder = Path.Combine(root, "install");
             installLocation = Path.Combine(root, "location");
             foreach (string folder in new[] { commandLineFolder, installLocation, Path.GetDirectoryName(shortcut) })
@@ -52,7 +52,6 @@ namespace FileManager_UnInstallDelete.Tests
                 File.WriteAllText(Path.Combine(folder, "file.txt"), "x");
             }
             File.WriteAllText(shortcut, "x");
-            File.WriteAllText(otherDesktopFile, "x");
 
             Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
             SetValue(RunKey, AutoStartName, "client.exe");
@@ -136,6 +135,21 @@ namespace FileManager_UnInstallDelete.Tests
             Assert.False(Directory.Exists(commandLineFolder));
             Assert.True(Directory.Exists(installLocation));
             Assert.False(File.Exists(shortcut));
+        }
+
+        [Fact]
+        public void WithoutAnUninstallEntryTheCommandLineFolderWithASpaceIsDeleted()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(ClientUninstallKey);
+            string folder = Path.Combine(root, "My App");
+            Directory.CreateDirectory(folder);
+
+            Process uninstaller = StartUninstaller(Path.Combine(root, "My"), "App");
+            Click("Yes");
+            Click("OK");
+            AssertExited(uninstaller);
+
+            Assert.False(Directory.Exists(folder));
         }
 
         void AssertNothingRemoved()
