@@ -78,8 +78,8 @@ namespace FileManager_UnInstallDelete.Tests
             AssertExited(uninstaller);
 
             Assert.False(HasValue(RunKey, AutoStartName));
-            Assert.Null(Registry.LocalMachine.OpenSubKey(InstallKey));
-            Assert.Null(Registry.LocalMachine.OpenSubKey(ClientUninstallKey));
+            Assert.False(KeyExists(InstallKey));
+            Assert.False(KeyExists(ClientUninstallKey));
             Assert.True(HasValue(OtherUninstallKey, "DisplayName"));
             Assert.False(Directory.Exists(installLocation));
             Assert.True(Directory.Exists(commandLineFolder));
@@ -130,8 +130,8 @@ namespace FileManager_UnInstallDelete.Tests
             Click("OK");
             AssertExited(uninstaller);
 
-            Assert.Null(Registry.LocalMachine.OpenSubKey(InstallKey));
-            Assert.NotNull(Registry.LocalMachine.OpenSubKey(ClientUninstallKey));
+            Assert.False(KeyExists(InstallKey));
+            Assert.True(KeyExists(ClientUninstallKey));
             Assert.False(Directory.Exists(commandLineFolder));
             Assert.True(Directory.Exists(installLocation));
             Assert.False(File.Exists(shortcut));
@@ -155,8 +155,8 @@ namespace FileManager_UnInstallDelete.Tests
         void AssertNothingRemoved()
         {
             Assert.True(HasValue(RunKey, AutoStartName));
-            Assert.NotNull(Registry.LocalMachine.OpenSubKey(InstallKey));
-            Assert.NotNull(Registry.LocalMachine.OpenSubKey(ClientUninstallKey));
+            Assert.True(KeyExists(InstallKey));
+            Assert.True(KeyExists(ClientUninstallKey));
             Assert.True(Directory.Exists(installLocation));
             Assert.True(Directory.Exists(commandLineFolder));
             Assert.True(File.Exists(shortcut));
@@ -168,6 +168,15 @@ namespace FileManager_UnInstallDelete.Tests
             {
                 created.SetValue(name, value);
                 created.Flush();
+            }
+        }
+
+        // Closes every key it opens, so that the next look reads the registry folder again.
+        static bool KeyExists(string key)
+        {
+            using (RegistryKey opened = Registry.LocalMachine.OpenSubKey(key))
+            {
+                return opened != null;
             }
         }
 
