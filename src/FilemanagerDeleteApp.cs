@@ -47,10 +47,9 @@ namespace FileManager_UnInstallDelete
                     string processName = clientProcess.ProcessName.Replace(".exe", "");
                     processName = processName.Replace(".vshost.exe", "");
                     processName = processName.Replace(".vshost", "");
-                    // The match is a prefix test of the known names against the process name, so a
-                    // short process name that begins either name also matches.
-                    if (GlobalVariable.UpdateApplicationName.StartsWith(processName) ||
-                        GlobalVariable.ClientAppVariable.ClientApplicationName.StartsWith(processName))
+                    // Only a process named exactly as the client or the updater matches.
+                    if (GlobalVariable.UpdateApplicationName == processName ||
+                        GlobalVariable.ClientAppVariable.ClientApplicationName == processName)
                     {
                         MessageBox.Show("检测到有 部门文件柜客户端程序 相关程序正在运行\r\n请关闭相关程序，或者重启计算机?", "卸载提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                         // Exit follows the kill, so the user must run the uninstaller again after

@@ -72,6 +72,12 @@ namespace FileManager_UnInstallDelete.Tests
         [Fact]
         public void ConfirmedUninstallRemovesTheClient()
         {
+            // A process whose name only begins the client's name is not the client.
+            string other = Path.Combine(root, "FileManager");
+            File.Copy("/bin/sleep", other);
+            Process otherProcess = Start(other, "60");
+            Thread.Sleep(500);
+
             Process uninstaller = StartUninstaller(commandLineFolder);
             Click("Yes");
             Click("OK");
@@ -85,6 +91,7 @@ namespace FileManager_UnInstallDelete.Tests
             Assert.True(Directory.Exists(commandLineFolder));
             Assert.False(File.Exists(shortcut));
             Assert.True(File.Exists(otherDesktopFile));
+            Assert.False(otherProcess.HasExited);
         }
 
         [Fact]
