@@ -69,9 +69,9 @@ namespace FileManager_UnInstallDelete
                     RegistryKey software = hkml.OpenSubKey(GlobalVariable.ClientAppRegistryInfo.RegistryAutoStartKey, true);
                     if (software != null)
                     {
-                        // DeleteValue throws if the value is absent, which lands in the catch and
-                        // only shows a message.
-                        software.DeleteValue(GlobalVariable.ClientAppRegistryInfo.AutoStartNameCollection.RegistryAutoStartName);
+                        // A value that is already absent is left as it is, with no message.
+                        software.DeleteValue(GlobalVariable.ClientAppRegistryInfo.AutoStartNameCollection.RegistryAutoStartName, false);
+                        software.Close();
                     }
                     hkml.Close();
                 }
@@ -91,8 +91,10 @@ namespace FileManager_UnInstallDelete
                         RegistryKey aimdir = software.OpenSubKey(GlobalVariable.ClientAppRegistryInfo.RegistryInstallName);
                         if (aimdir != null)
                         {
+                            aimdir.Close();
                             software.DeleteSubKey(GlobalVariable.ClientAppRegistryInfo.RegistryInstallName);
                         }
+                        software.Close();
                     }
                     hkml.Close();
                 }
@@ -115,6 +117,7 @@ namespace FileManager_UnInstallDelete
                             // The subkey is deleted only when it holds an install location, and
                             // that location's folder is then removed recursively.
                             object aimpath = aimdir.GetValue(GlobalVariable.ClientAppRegistryInfo.UninstallNameCollection.InstallLocation);
+                            aimdir.Close();
                             if (aimpath != null)
                             {
                                 software.DeleteSubKey(GlobalVariable.ClientAppRegistryInfo.RegistryUnInstallName);
@@ -129,6 +132,7 @@ namespace FileManager_UnInstallDelete
                         {
                             Directory.Delete(applicationPath, true);
                         }
+                        software.Close();
                     }
                     hkml.Close();
                 }

@@ -122,7 +122,8 @@ namespace FileManager_UnInstallDelete.Tests
         [Fact]
         public void FailedStepsShowErrorsAndTheRestStillRuns()
         {
-            // The Run key lacks the client's value, and the client's uninstall entry has a subkey.
+            // The Run key lacks the client's value, which shows no error, and the client's
+            // uninstall entry has a subkey, which does.
             using (RegistryKey run = Registry.LocalMachine.OpenSubKey(RunKey, true))
             {
                 run.DeleteValue(AutoStartName);
@@ -132,7 +133,6 @@ namespace FileManager_UnInstallDelete.Tests
 
             Process uninstaller = StartUninstaller(commandLineFolder);
             Click("Yes");
-            Click("OK");
             Click("OK");
             Click("OK");
             AssertExited(uninstaller);
