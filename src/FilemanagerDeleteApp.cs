@@ -121,10 +121,10 @@ namespace FileManager_UnInstallDelete
                             if (aimpath != null)
                             {
                                 software.DeleteSubKey(GlobalVariable.ClientAppRegistryInfo.RegistryUnInstallName);
-                                string imgpath = aimpath.ToString();
-                                if (Directory.Exists(imgpath))
+                                string installPath = aimpath.ToString();
+                                if (Directory.Exists(installPath))
                                 {
-                                    Directory.Delete(imgpath,true);
+                                    Directory.Delete(installPath,true);
                                 }
                             }
                         }
